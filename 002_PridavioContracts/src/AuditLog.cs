@@ -42,7 +42,7 @@ public static class AuditLog
         string confirmationId,
         string client,
         string tool,
-        string? approver,
+        string? approver = null,
         string? source = null,
         string? outcome = null,
         string? reason = null)
