@@ -17,6 +17,7 @@ public sealed class SafetyGateTests : IDisposable
         SafetyGate.LocalPrompt = null;
         SafetyGate.CaptureExecutionTarget = null;
         SafetyGate.RestoreExecutionTarget = null;
+        ConfirmationDialogTracker.CloseRequested = null;
         AuditLog.Configure(null);
     }
 
@@ -37,6 +38,8 @@ public sealed class SafetyGateTests : IDisposable
     {
         ConfirmationView? prompted = null;
         SafetyGate.LocalPrompt = view => prompted = view;
+        var closed = new List<string>();
+        ConfirmationDialogTracker.CloseRequested = closed.Add;
         var held = Hold("agent", "Buy now");
         var id = held.ConfirmationId!;
         var payload = JsonNode.Parse(held.Payload)!;
@@ -49,6 +52,7 @@ public sealed class SafetyGateTests : IDisposable
 
         SafetyGate.Approve(id, "reviewer");
         Assert.True(SafetyGate.IsApproved(id));
+        Assert.Equal([id], closed);
         Assert.Contains("different client", Assert.Throws<SafetyGateException>(() => Retry("other", id, "Buy now")).Message);
         Assert.Contains("does not match", Assert.Throws<SafetyGateException>(() => Retry("agent", id, "Buy ten")).Message);
         Retry("agent", id, "Buy now");
