@@ -21,11 +21,6 @@ public static class HumanActivityGate
         }
 
         var ago = DateTimeOffset.UtcNow - lastInput.Value;
-        if (ago < TimeSpan.Zero)
-        {
-            ago = TimeSpan.Zero;
-        }
-
         return new { humanActive = ago < RecentInputWindow, lastHumanInputAgoMs = (long?)(long)ago.TotalMilliseconds };
     }
 }
