@@ -86,7 +86,7 @@ public static class TextEntryPolicy
         {
             "paste" => new[] { "paste" },
             "set_value" => korean ? new[] { "set_value", "paste" } : new[] { "set_value", "keys", "paste" },
-            _ => new[] { "keys", "keys", "paste" },
+            _ => new[] { "keys", "paste" },
         };
     }
 }

@@ -66,6 +66,7 @@ public sealed class PolicyTests
         Assert.Null(TextEntryPolicy.Fallback("keys", "keys"));
         Assert.Equal(["set_value", "paste"], TextEntryPolicy.Attempts(null, "set_value", korean: true));
         Assert.Equal(["set_value", "keys", "paste"], TextEntryPolicy.Attempts(null, "set_value", korean: false));
+        Assert.Equal(["keys", "paste"], TextEntryPolicy.Attempts(null, "keys", korean: false));
         Assert.Equal(["keys"], TextEntryPolicy.Attempts("keys", "keys", korean: false));
 
         TextEntryPolicy.RequireMethod(null);
