@@ -219,6 +219,8 @@ static async Task HandleCallAsync(HttpClient hubHttp, string hubBase, HttpClient
 {
     try
     {
+        // The path is joined to the local server's authority, so it must begin with a slash to stay on that host.
+        path = path.StartsWith('/') ? path : "/" + path;
         var uri = new Uri(localMcp);
         var url = uri.GetLeftPart(UriPartial.Authority) + path;
         using var request = new HttpRequestMessage(new HttpMethod(method), url);
@@ -300,7 +302,10 @@ static async Task HandleCallAsync(HttpClient hubHttp, string hubBase, HttpClient
 
         if (contentTypeValue.Contains("text/event-stream", StringComparison.OrdinalIgnoreCase))
         {
-            var sseBytes = await response.Content.ReadAsByteArrayAsync(cts.Token);
+            // A GET opens the server's own event stream, which stays open: it is relayed as it arrives.
+            // Any other request's stream ends with its reply, so it is read whole and a single JSON payload unwrapped.
+            var live = string.Equals(method, "GET", StringComparison.OrdinalIgnoreCase);
+            var sseBytes = live ? [] : await response.Content.ReadAsByteArrayAsync(cts.Token);
             var jsonPayload = ExtractJsonPayload(sseBytes);
             if (jsonPayload is not null)
             {
@@ -324,16 +329,15 @@ static async Task HandleCallAsync(HttpClient hubHttp, string hubBase, HttpClient
                 headers = responseHeaders
             });
             const int chunkSize = 8192;
-            for (var offset = 0; offset < sseBytes.Length; offset += chunkSize)
+            await using var sse = live ? await response.Content.ReadAsStreamAsync(cts.Token) : new MemoryStream(sseBytes);
+            var slice = new byte[chunkSize];
+            for (int len; (len = await sse.ReadAsync(slice, cts.Token)) > 0;)
             {
-                var len = Math.Min(chunkSize, sseBytes.Length - offset);
-                var slice = new byte[len];
-                Buffer.BlockCopy(sseBytes, offset, slice, 0, len);
                 await PostEventAsync(hubHttp, hubBase, new
                 {
                     t = "res-chunk",
                     id,
-                    body = Convert.ToBase64String(slice)
+                    body = Convert.ToBase64String(slice, 0, len)
                 });
             }
 
@@ -372,8 +376,11 @@ static async Task HandleCallAsync(HttpClient hubHttp, string hubBase, HttpClient
     }
     finally
     {
-        calls.TryRemove(id, out _);
-        cts.Dispose();
+        // A cancel that took the source out of calls may still be cancelling it; only the one who removes it disposes it.
+        if (calls.TryRemove(id, out _))
+        {
+            cts.Dispose();
+        }
     }
 }
 

@@ -77,7 +77,13 @@ public static class HubStandIn
                 {
                     context.Response.Headers[header.Key] = header.Value;
                 }
-                await context.Response.Body.WriteAsync(reply.Body);
+                await context.Response.Body.WriteAsync(reply.Body, context.RequestAborted);
+                // A streamed reply is passed on chunk by chunk until the device ends it.
+                await foreach (var chunk in call.Chunks.Reader.ReadAllAsync(context.RequestAborted))
+                {
+                    await context.Response.Body.WriteAsync(chunk, context.RequestAborted);
+                    await context.Response.Body.FlushAsync(context.RequestAborted);
+                }
             }
             catch (OperationCanceledException)
             {
@@ -165,15 +171,16 @@ public static class HubStandIn
             {
                 case "res":
                     call.Done.TrySetResult(new Reply(root.GetProperty("status").GetInt32(), Headers(root), Body()));
+                    call.Chunks.Writer.TryComplete();
                     break;
                 case "res-start":
-                    call.Started = new Reply(root.GetProperty("status").GetInt32(), Headers(root), []);
+                    call.Done.TrySetResult(new Reply(root.GetProperty("status").GetInt32(), Headers(root), []));
                     break;
-                case "res-chunk" when call.Started is not null:
-                    call.Chunks.Write(Body());
+                case "res-chunk":
+                    call.Chunks.Writer.TryWrite(Body());
                     break;
-                case "res-end" when call.Started is not null:
-                    call.Done.TrySetResult(call.Started with { Body = call.Chunks.ToArray() });
+                case "res-end":
+                    call.Chunks.Writer.TryComplete();
                     break;
                 case "res-error":
                     var message = root.TryGetProperty("message", out var messageProp) ? messageProp.GetString() : null;
@@ -181,6 +188,7 @@ public static class HubStandIn
                         StatusCodes.Status502BadGateway,
                         new Dictionary<string, string> { ["Content-Type"] = "application/json" },
                         JsonSerializer.SerializeToUtf8Bytes(new { error = "device_error", message })));
+                    call.Chunks.Writer.TryComplete();
                     break;
                 default:
                     return Results.BadRequest();
@@ -244,7 +252,6 @@ public static class HubStandIn
     {
         public Device Device { get; } = device;
         public TaskCompletionSource<Reply> Done { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
-        public Reply? Started { get; set; }
-        public MemoryStream Chunks { get; } = new();
+        public Channel<byte[]> Chunks { get; } = Channel.CreateUnbounded<byte[]>();
     }
 }

@@ -60,22 +60,25 @@ public static class McpStandIn
                 : Results.Text(reply, "application/json");
         });
 
-        // The server-to-client stream: plain-text events that name the session, then the end.
-        app.MapGet("/mcp", (HttpContext context) =>
+        // The server-to-client stream: a plain-text event that names the session, then it stays open until the client leaves.
+        app.MapGet("/mcp", async (HttpContext context) =>
         {
             if (!Bearer(context, clientToken))
             {
-                return Results.Unauthorized();
+                context.Response.StatusCode = StatusCodes.Status401Unauthorized;
+                return;
             }
             if (!context.Request.Headers.Accept.ToString().Contains("text/event-stream"))
             {
-                return Results.StatusCode(StatusCodes.Status405MethodNotAllowed);
+                context.Response.StatusCode = StatusCodes.Status405MethodNotAllowed;
+                return;
             }
 
             var session = context.Request.Headers["Mcp-Session-Id"].ToString();
-            return Results.Text(
-                $"event: open\ndata: session {(session.Length > 0 ? session : "none")}\n\nevent: close\ndata: end of stream\n\n",
-                "text/event-stream");
+            context.Response.ContentType = "text/event-stream";
+            await context.Response.WriteAsync($"event: open\ndata: session {(session.Length > 0 ? session : "none")}\n\n");
+            await context.Response.Body.FlushAsync();
+            await Task.Delay(Timeout.Infinite, context.RequestAborted).ContinueWith(_ => { });
         });
 
         app.Map("/pridavio/{**rest}", async (HttpContext context) =>

@@ -1,7 +1,11 @@
 using System.Net;
 using System.Net.Http.Json;
+using System.Text;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
 
 namespace Pridavio.Tests;
 
@@ -83,11 +87,32 @@ public sealed class AgentHubTests
         Assert.Equal("tools/list", result["method"]!.GetValue<string>());
         Assert.Equal(session, result["headers"]!["Mcp-Session-Id"]!.GetValue<string>());
 
-        var events = await servers.SendAsync(HttpMethod.Get, relay, null, "Accept: text/event-stream", "Mcp-Session-Id: " + session);
-        var direct = await servers.SendAsync(HttpMethod.Get, servers.McpUrl, null,
-            "Accept: text/event-stream", "Mcp-Session-Id: " + session, "Authorization: Bearer " + StandInServers.ClientToken);
-        Assert.Equal("text/event-stream", events.Content.Headers.ContentType!.MediaType);
-        Assert.Equal(await direct.Content.ReadAsByteArrayAsync(), await events.Content.ReadAsByteArrayAsync());
+        // The server's own event stream stays open; its first event arrives while it does.
+        using (var events = await servers.SendAsync(HttpMethod.Get, relay, null, "Accept: text/event-stream", "Mcp-Session-Id: " + session))
+        {
+            Assert.Equal("text/event-stream", events.Content.Headers.ContentType!.MediaType);
+            using var reader = new StreamReader(await events.Content.ReadAsStreamAsync());
+            Assert.Equal(["event: open", "data: session " + session], [await reader.ReadLineAsync(), await reader.ReadLineAsync()]);
+        }
+
+        // A path the hub sends without a leading slash still goes to the local server.
+        var builder = WebApplication.CreateSlimBuilder();
+        builder.WebHost.UseKestrel(kestrel => kestrel.Listen(IPAddress.Loopback, 0));
+        await using var hub = builder.Build();
+        var polled = 0;
+        var reply = new TaskCompletionSource<JsonNode>();
+        var body = Convert.ToBase64String("""{"jsonrpc":"2.0","id":3,"method":"ping"}"""u8.ToArray());
+        hub.MapPost("/api/devices/poll", () => Interlocked.Exchange(ref polled, 1) == 0
+            ? Results.Text($$"""{"t":"req","id":"r","method":"POST","path":"mcp","headers":{"Content-Type":"application/json"},"body":"{{body}}"}""")
+            : Results.StatusCode(503));
+        hub.MapPost("/api/devices/reply", async (HttpContext context) => reply.TrySetResult((await JsonNode.ParseAsync(context.Request.Body))!));
+        await hub.StartAsync();
+        using var other = new AgentHome();
+        other.WriteConfig(new { Hub = hub.Urls.Single(), DeviceToken = "device", LocalMcp = servers.McpUrl });
+        using var otherAgent = other.Start(StandInServers.ClientTokenOnly, "run");
+        var answer = await reply.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        Assert.Equal("res 200", $"{answer["t"]} {answer["status"]}");
+        Assert.Contains("\"method\":\"ping\"", Encoding.UTF8.GetString(Convert.FromBase64String(answer["body"]!.GetValue<string>())));
     }
 
     [Fact]

@@ -106,7 +106,7 @@ internal sealed class StandInServers : IAsyncDisposable
     private readonly WebApplication _hub = HubStandIn.Create(0);
     private readonly WebApplication _mcp = McpStandIn.Create(0, ClientToken, AdminToken);
 
-    public HttpClient Http { get; } = new();
+    public HttpClient Http { get; } = new() { Timeout = TimeSpan.FromSeconds(40) };
     public string HubUrl => _hub.Urls.Single();
     public string McpUrl => _mcp.Urls.Single() + "/mcp";
 
@@ -143,7 +143,7 @@ internal sealed class StandInServers : IAsyncDisposable
         {
             request.Headers.TryAddWithoutValidation(header[0], header[1]);
         }
-        return Http.SendAsync(request);
+        return Http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead);
     }
 
     public async ValueTask DisposeAsync()
