@@ -512,8 +512,9 @@ public static class SafetyGate
 
     private static string Fingerprint(string tool, string?[] fields)
     {
-        // Newline separators keep the tool name and the individual fields apart.
-        var normalized = string.Join('\n', fields.Select(static field => (field ?? "").Trim()));
+        // Each field is kept as given and prefixed with its length, so whitespace, newlines and where a field
+        // ends all count: an approval holds only for the exact fields it was given.
+        var normalized = string.Join('\n', fields.Select(static field => (field ?? "").Length + ":" + field));
         return tool + "\n" + normalized;
     }
 

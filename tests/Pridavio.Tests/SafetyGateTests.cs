@@ -55,6 +55,7 @@ public sealed class SafetyGateTests : IDisposable
         Assert.Equal([id], closed);
         Assert.Contains("different client", Assert.Throws<SafetyGateException>(() => Retry("other", id, "Buy now")).Message);
         Assert.Contains("does not match", Assert.Throws<SafetyGateException>(() => Retry("agent", id, "Buy ten")).Message);
+        Assert.Contains("does not match", Assert.Throws<SafetyGateException>(() => Retry("agent", id, "Buy now\n")).Message);
         Retry("agent", id, "Buy now");
         SafetyGate.ReportEffect(ConfirmationEffect.NoEffect, "missed");
         Assert.True(SafetyGate.IsApproved(id));
