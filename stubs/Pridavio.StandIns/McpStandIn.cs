@@ -78,7 +78,14 @@ public static class McpStandIn
             context.Response.ContentType = "text/event-stream";
             await context.Response.WriteAsync($"event: open\ndata: session {(session.Length > 0 ? session : "none")}\n\n");
             await context.Response.Body.FlushAsync();
-            await Task.Delay(Timeout.Infinite, context.RequestAborted).ContinueWith(_ => { });
+            try
+            {
+                await Task.Delay(Timeout.Infinite, context.RequestAborted);
+            }
+            catch (OperationCanceledException)
+            {
+                // The client left; the stream ends here.
+            }
         });
 
         app.Map("/pridavio/{**rest}", async (HttpContext context) =>
