@@ -92,7 +92,8 @@ public sealed class AgentHubTests
         {
             Assert.Equal("text/event-stream", events.Content.Headers.ContentType!.MediaType);
             using var reader = new StreamReader(await events.Content.ReadAsStreamAsync());
-            Assert.Equal(["event: open", "data: session " + session], [await reader.ReadLineAsync(), await reader.ReadLineAsync()]);
+            Assert.Equal("event: open", await reader.ReadLineAsync());
+            Assert.Equal("data: session " + session, await reader.ReadLineAsync());
         }
 
         // A path the hub sends without a leading slash still goes to the local server.
