@@ -17,8 +17,6 @@ public sealed class PermissionRequiredException : Exception
     public PermissionRequiredException(string permission, string message, string howToFix)
         : base(message)
     {
-        Permission = permission;
-        HowToFix = howToFix;
         Payload = PridavioJson.Serialize(new
         {
             ok = false,
@@ -28,7 +26,5 @@ public sealed class PermissionRequiredException : Exception
         });
     }
 
-    public string Permission { get; }
-    public string HowToFix { get; }
     public string Payload { get; }
 }
