@@ -29,7 +29,7 @@ public static class RiskStructural
             return true;
         }
 
-        if (hint.InAlertDialog && IsButton(hint) && !hint.IsCancelButton)
+        if (hint.InAlertDialog && IsButton(hint) && hint.IsDefaultButton && !hint.IsCancelButton)
         {
             return true;
         }

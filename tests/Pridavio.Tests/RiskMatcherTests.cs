@@ -25,7 +25,8 @@ public sealed class RiskMatcherTests : IDisposable
     public void ControlStructureIsRiskyWhateverItsWords()
     {
         Assert.True(RiskMatcher.IsRisky(new RiskControlHint(Subrole: "AXDestructiveButton"), "OK"));
-        Assert.True(RiskMatcher.IsRisky(new RiskControlHint(ControlType: "button", InAlertDialog: true), "Continue"));
+        Assert.True(RiskMatcher.IsRisky(new RiskControlHint(ControlType: "button", InAlertDialog: true, IsDefaultButton: true), "Continue"));
+        Assert.False(RiskMatcher.IsRisky(new RiskControlHint(ControlType: "button", InAlertDialog: true), "Help"));
         Assert.False(RiskMatcher.IsRisky(new RiskControlHint(ControlType: "button", InAlertDialog: true, IsCancelButton: true), "Continue"));
         Assert.True(RiskMatcher.IsRisky(new RiskControlHint(HtmlTag: "button", FormHasPassword: true), "Continue"));
         Assert.True(RiskMatcher.IsRisky(new RiskControlHint(HtmlTag: "input", HtmlType: "submit", FormHasPaymentHint: true), "Continue"));
