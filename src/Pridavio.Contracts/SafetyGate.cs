@@ -208,7 +208,7 @@ public static class SafetyGate
     /// <see cref="ConfirmationDialogTracker"/> so close/requery/refocus never clicks Yes/No by guess.</summary>
     public static bool TryLocalDecision(string confirmationId, bool approve)
     {
-        try { Decide(confirmationId, "local-prompt", approve); return true; }
+        try { Decide(confirmationId, SafetyCaller.LocalPromptName, approve); return true; }
         catch (SafetyApprovalException) { return false; }
     }
 
@@ -489,13 +489,13 @@ public static class SafetyGate
     /// <summary>Requester can cancel its own request; the local prompt and admin can cancel any request.</summary>
     private static bool CanCancel(string callerId, string cancellerId)
         => string.Equals(callerId, cancellerId, StringComparison.Ordinal)
-           || string.Equals(cancellerId, "admin", StringComparison.Ordinal)
-           || string.Equals(cancellerId, "local-prompt", StringComparison.Ordinal);
+           || string.Equals(cancellerId, SafetyCaller.AdminName, StringComparison.Ordinal)
+           || string.Equals(cancellerId, SafetyCaller.LocalPromptName, StringComparison.Ordinal);
 
     // Who resolved the confirmation: the local prompt, a remote approver, or nobody (timeout).
     private static string? SourceOf(string? approver)
     {
-        if (string.Equals(approver, "local-prompt", StringComparison.Ordinal)) return "local";
+        if (string.Equals(approver, SafetyCaller.LocalPromptName, StringComparison.Ordinal)) return "local";
         if (string.IsNullOrWhiteSpace(approver) || string.Equals(approver, "timeout", StringComparison.Ordinal)) return null;
         return "remote";
     }
