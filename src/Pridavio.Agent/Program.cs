@@ -153,9 +153,9 @@ while (!runCts.IsCancellationRequested)
             continue;
         }
 
-        using var items = JsonDocument.Parse(await response.Content.ReadAsStringAsync(runCts.Token));
-        var type = items.RootElement.TryGetProperty("t", out var tProp) ? tProp.GetString() : null;
-        var id = items.RootElement.TryGetProperty("id", out var idProp) ? idProp.GetString() : null;
+        using var message = JsonDocument.Parse(await response.Content.ReadAsStringAsync(runCts.Token));
+        var type = message.RootElement.TryGetProperty("t", out var tProp) ? tProp.GetString() : null;
+        var id = message.RootElement.TryGetProperty("id", out var idProp) ? idProp.GetString() : null;
 
         if (type == "cancel" && id is not null && calls.TryRemove(id, out var canceled))
         {
@@ -167,11 +167,11 @@ while (!runCts.IsCancellationRequested)
             continue;
         }
 
-        var method = items.RootElement.GetProperty("method").GetString() ?? "POST";
-        var path = items.RootElement.GetProperty("path").GetString() ?? "/mcp";
-        var body = items.RootElement.TryGetProperty("body", out var bodyProp) ? bodyProp.GetString() : null;
+        var method = message.RootElement.GetProperty("method").GetString() ?? "POST";
+        var path = message.RootElement.GetProperty("path").GetString() ?? "/mcp";
+        var body = message.RootElement.TryGetProperty("body", out var bodyProp) ? bodyProp.GetString() : null;
         var copiedHeaders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        if (items.RootElement.TryGetProperty("headers", out var headerProp)
+        if (message.RootElement.TryGetProperty("headers", out var headerProp)
             && headerProp.ValueKind == JsonValueKind.Object)
         {
             foreach (var header in headerProp.EnumerateObject())
@@ -697,12 +697,12 @@ static async Task<string?> AcquireEnrollCodeAsync(string hub, string? prefillCod
                         string responseHtml;
                         if (request.StartsWith("GET /enroll?", StringComparison.Ordinal))
                         {
-                            var first = request.Split(' ')[1];
-                            var q = first.IndexOf('?', StringComparison.Ordinal);
+                            var target = request.Split(' ')[1];
+                            var q = target.IndexOf('?', StringComparison.Ordinal);
                             string? code = null;
                             if (q >= 0)
                             {
-                                foreach (var pair in first[(q + 1)..].Split('&'))
+                                foreach (var pair in target[(q + 1)..].Split('&'))
                                 {
                                     var kv = pair.Split('=', 2);
                                     if (kv.Length == 2 && kv[0] == "code")
