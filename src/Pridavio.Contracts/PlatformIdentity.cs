@@ -1,4 +1,5 @@
 using System.Reflection;
+using System.Text.Json;
 
 namespace Pridavio.Contracts;
 
@@ -83,33 +84,33 @@ public static class PlatformIdentity
                 return null;
             }
 
-            using var doc = System.Text.Json.JsonDocument.Parse(raw);
-            if (doc.RootElement.ValueKind != System.Text.Json.JsonValueKind.Object)
+            using var doc = JsonDocument.Parse(raw);
+            if (doc.RootElement.ValueKind != JsonValueKind.Object)
             {
                 return null;
             }
 
             string? at = null, result = null, error = null, message = null;
-            if (doc.RootElement.TryGetProperty("at", out var atEl) && atEl.ValueKind == System.Text.Json.JsonValueKind.String)
+            if (doc.RootElement.TryGetProperty("at", out var atEl) && atEl.ValueKind == JsonValueKind.String)
             {
                 at = atEl.GetString();
             }
 
-            if (doc.RootElement.TryGetProperty("result", out var resEl) && resEl.ValueKind == System.Text.Json.JsonValueKind.String)
+            if (doc.RootElement.TryGetProperty("result", out var resEl) && resEl.ValueKind == JsonValueKind.String)
             {
                 result = resEl.GetString();
             }
 
             if (doc.RootElement.TryGetProperty("error", out var errEl))
             {
-                error = errEl.ValueKind == System.Text.Json.JsonValueKind.String
+                error = errEl.ValueKind == JsonValueKind.String
                     ? errEl.GetString()
-                    : errEl.ValueKind == System.Text.Json.JsonValueKind.Null
+                    : errEl.ValueKind == JsonValueKind.Null
                         ? null
                         : errEl.GetRawText();
             }
 
-            if (doc.RootElement.TryGetProperty("message", out var msgEl) && msgEl.ValueKind == System.Text.Json.JsonValueKind.String)
+            if (doc.RootElement.TryGetProperty("message", out var msgEl) && msgEl.ValueKind == JsonValueKind.String)
             {
                 message = msgEl.GetString();
             }

@@ -181,7 +181,7 @@ public static class RiskMatcher
             or System.Security.SecurityException;
     }
 
-    private static readonly System.Text.Encoding Utf8 = new System.Text.UTF8Encoding(encoderShouldEmitUTF8Identifier: true, throwOnInvalidBytes: true);
+    private static readonly Encoding Utf8 = new UTF8Encoding(encoderShouldEmitUTF8Identifier: true, throwOnInvalidBytes: true);
 
     private static List<string> NormalizeTerms(IEnumerable<string> raw)
     {
