@@ -1,7 +1,3 @@
-using System.Net.Http.Json;
-using System.Net.WebSockets;
-using System.Text.Json;
-
 internal sealed class AgentConfig
 {
     public string? Hub { get; set; }
