@@ -50,7 +50,7 @@ public static class RiskMatcher
     public static bool IsRisky(params string[] fields) => Current.IsRisky(fields);
 
     /// <summary>Structural match on the control first, then the keyword match over the fields.</summary>
-    public static bool IsRisky(RiskControlHint? control, params string[] fields) =>
+    public static bool IsRisky(RiskControlHint? control, params string?[] fields) =>
         RiskStructural.Matches(control) || Current.IsRisky(fields);
 
     public static bool ContainsRisk(string text) => Current.ContainsRisk(text);
@@ -288,7 +288,7 @@ internal sealed class RiskLexicon
     }
 
 
-    public bool IsRisky(params string[] fields)
+    public bool IsRisky(params string?[] fields)
     {
         foreach (var field in fields)
         {

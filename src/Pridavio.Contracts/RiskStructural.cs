@@ -8,7 +8,7 @@ namespace Pridavio.Contracts;
 /// </summary>
 public static class RiskStructural
 {
-    public static bool Matches(RiskControlHint hint)
+    public static bool Matches(RiskControlHint? hint)
     {
         if (hint == null)
         {
