@@ -21,6 +21,6 @@ public static class HumanActivityGate
         }
 
         var ago = DateTimeOffset.UtcNow - lastInput.Value;
-        return new { humanActive = ago < RecentInputWindow, lastHumanInputAgoMs = (long?)(long)ago.TotalMilliseconds };
+        return new { humanActive = ago < RecentInputWindow, lastHumanInputAgoMs = (long)ago.TotalMilliseconds };
     }
 }
