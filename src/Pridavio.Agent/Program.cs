@@ -516,12 +516,12 @@ static void ShowDesktopNotification(string title, string body)
         else if (OperatingSystem.IsWindows())
         {
             var script =
-                $"[Windows.UI.Notifications.ToastNotificationManager, Windows.UI.Notifications, ContentType = WindowsRuntime] > $null; " +
-                $"$template = [Windows.UI.Notifications.ToastNotificationManager]::GetTemplateContent([Windows.UI.Notifications.ToastTemplateType]::ToastText02); " +
-                $"$text = $template.GetElementsByTagName('text'); $text.Item(0).AppendChild($template.CreateTextNode($env:PRIDAVIO_NOTIFY_TITLE)); " +
-                $"$text.Item(1).AppendChild($template.CreateTextNode($env:PRIDAVIO_NOTIFY_BODY)); " +
-                $"$toast = [Windows.UI.Notifications.ToastNotification]::new($template); " +
-                $"[Windows.UI.Notifications.ToastNotificationManager]::CreateToastNotifier('Pridavio.Agent').Show($toast)";
+                "[Windows.UI.Notifications.ToastNotificationManager, Windows.UI.Notifications, ContentType = WindowsRuntime] > $null; " +
+                "$template = [Windows.UI.Notifications.ToastNotificationManager]::GetTemplateContent([Windows.UI.Notifications.ToastTemplateType]::ToastText02); " +
+                "$text = $template.GetElementsByTagName('text'); $text.Item(0).AppendChild($template.CreateTextNode($env:PRIDAVIO_NOTIFY_TITLE)); " +
+                "$text.Item(1).AppendChild($template.CreateTextNode($env:PRIDAVIO_NOTIFY_BODY)); " +
+                "$toast = [Windows.UI.Notifications.ToastNotification]::new($template); " +
+                "[Windows.UI.Notifications.ToastNotificationManager]::CreateToastNotifier('Pridavio.Agent').Show($toast)";
             var startInfo = new System.Diagnostics.ProcessStartInfo
             {
                 FileName = "powershell",
